@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 
 class Netcoord
 {
-    private static int port = 80; // The port for TCP communication
-    private static string baseIp = "192.168.0."; // The base IP address for the local network
+    private static int port = int.Parse(Environment.GetEnvironmentVariable("NETCOORD_PORT") ?? "80"); // The port for TCP communication
+    private static string baseIp = Environment.GetEnvironmentVariable("NETCOORD_BASE_IP") ?? "192.168.0."; // The base IP address for the local network
     private static TcpListener listener;
 
     static async Task Main()

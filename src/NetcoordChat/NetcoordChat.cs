@@ -12,10 +12,10 @@ class NetcoordChat
     static StreamWriter writer; // Stream writer for sending messages
 
     // The port number that will be used for connecting.
-    static int port = 80; // Common port for web traffic
+    static int port = int.Parse(Environment.GetEnvironmentVariable("NETCOORD_PORT") ?? "80"); // Common port for web traffic
 
     // The base IP address to scan. This example assumes a common private network range.
-    static string baseIp = "192.168.0."; // The base of your private network you want to scan
+    static string baseIp = Environment.GetEnvironmentVariable("NETCOORD_BASE_IP") ?? "192.168.0."; // The base of your private network you want to scan
 
     static void Main()
     {
