@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,17 +7,29 @@ using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
-public class NetcoordChatTests
+// Each test plays the other side with a listener of its own on 127.0.0.1.
+public class NetcoordChatTests : IDisposable
 {
     private const string Connected = "Connected to 127.0.0.1. You can now start chatting.";
+
+    private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+    private readonly RunningProgram chat;
+
+    public NetcoordChatTests()
+    {
+        listener.Start();
+        chat = new RunningProgram("NetcoordChat", ((IPEndPoint)listener.LocalEndpoint).Port);
+    }
+
+    public void Dispose()
+    {
+        chat.Dispose();
+        listener.Stop();
+    }
 
     [Fact]
     public async Task ChatsWithTheTypedAddress()
     {
-        using TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        using RunningProgram chat = new RunningProgram("NetcoordChat", ((IPEndPoint)listener.LocalEndpoint).Port);
-
         chat.Type("127.0.0.1");
         using TcpClient other = await listener.AcceptTcpClientAsync().WaitAsync(RunningProgram.Timeout);
         Assert.True(chat.WaitFor(lines => lines.Contains(Connected)));
@@ -36,10 +49,6 @@ public class NetcoordChatTests
     [Fact]
     public async Task ScansForTheFirstListeningAddressOnAnEmptyLine()
     {
-        using TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        using RunningProgram chat = new RunningProgram("NetcoordChat", ((IPEndPoint)listener.LocalEndpoint).Port);
-
         chat.Type("");
         using TcpClient probe = await listener.AcceptTcpClientAsync().WaitAsync(RunningProgram.Timeout);
         Assert.Null(await new StreamReader(probe.GetStream()).ReadLineAsync().WaitAsync(RunningProgram.Timeout));
