@@ -60,7 +60,15 @@ class NetcoordChat
             string message = Console.ReadLine(); // Read user input for messages
             if (!string.IsNullOrEmpty(message))
             {
-                writer.WriteLine(message); // Write the message to the network stream
+                try
+                {
+                    writer.WriteLine(message); // Write the message to the network stream
+                }
+                catch (IOException ex)
+                {
+                    Console.WriteLine("Error sending message: " + ex.Message); // Handle sending errors
+                    break; // Exit loop once the connection is gone
+                }
             }
         }
     }

@@ -44,6 +44,13 @@ public class NetcoordChatTests : IDisposable
         await other.GetStream().WriteAsync(Encoding.UTF8.GetBytes("one\ntwo\n"));
         Assert.True(chat.WaitFor(lines => lines.Contains("Received: two")));
         Assert.Equal(new[] { "Received: one", "Received: two" }, chat.Lines.Where(line => line.StartsWith("Received: ")));
+
+        // Once the other side has closed, a typed line fails to go out and the chat ends.
+        other.Close();
+        chat.Type("bye");
+        chat.Type("bye");
+        Assert.True(chat.Exits());
+        Assert.Contains(chat.Lines, line => line.StartsWith("Error sending message: "));
     }
 
     [Fact]
