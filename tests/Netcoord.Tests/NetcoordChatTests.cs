@@ -45,7 +45,8 @@ public class NetcoordChatTests : IDisposable
         Assert.True(chat.WaitFor(lines => lines.Contains("Received: two")));
         Assert.Equal(new[] { "Received: one", "Received: two" }, chat.Lines.Where(line => line.StartsWith("Received: ")));
 
-        // Once the other side has closed, a typed line fails to go out and the chat ends.
+        // Once the other side has closed, the first typed line only brings back its reset and the
+        // second fails to go out, which ends the chat.
         other.Close();
         chat.Type("bye");
         chat.Type("bye");
